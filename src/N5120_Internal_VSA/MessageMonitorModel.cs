@@ -1,0 +1,9 @@
+namespace Agilent.BasebandStudio.N5103.CommonUtilities
+{
+    /// <summary>
+    /// Model of the message monitor
+    /// </summary>
+    public class MessageMonitorModel
+    {
+    }
+}
