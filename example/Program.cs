@@ -33,12 +33,14 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA.Example
             Destination destination = controller;
             for (short block = 0; block < 2; block++)
             {
-                byte[] samples = new byte[1024];
-                for (int i = 0; i < samples.Length / 2; i++)
+                short[] samples = new short[512];
+                for (int i = 0; i < samples.Length; i++)
                 {
-                    Buffer.BlockCopy(BitConverter.GetBytes((short)(block * 1000 + i)), 0, samples, i * 2, 2);
+                    samples[i] = (short)(block * 1000 + i);
                 }
-                destination.ProcessData(new StreamingBuffer(samples, 0, samples.Length));
+                byte[] bytes = new byte[samples.Length * 2];
+                Buffer.BlockCopy(samples, 0, bytes, 0, bytes.Length);
+                destination.ProcessData(new StreamingBuffer(bytes, 0, bytes.Length));
             }
             Console.WriteLine("ReadyForData: " + destination.ReadyForData);
 
