@@ -727,7 +727,9 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA
                         break;
                     case System.Threading.ThreadState.Running:
                         Debugger.Log("Restart VSA Worker Thread, but still in Running State");
+                        mDataAcquireActive = false; /* let the running loop end before it is joined */
                         this.mDataAcquireWorker.Join();
+                        mDataAcquireActive = true;
                         System.Threading.ThreadStart ts_1 = new System.Threading.ThreadStart(this.DataAcquireLoop);
                         this.mDataAcquireWorker = new System.Threading.Thread(ts_1);
                         this.mDataAcquireWorker.Name = "N5120 Acquire";
@@ -936,16 +938,12 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA
         {
             try
             {
-                if (_ReqData >= (mNumTempBufferAvail - _ReqData))
+                if (_ReqData > mNumTempBufferAvail)
                 {
 
                     mReadyForData = true;
 
                     mNumTempBufferAvail = -1;
-                }
-                else
-                {
-                    mNumTempBufferAvail -= _ReqData;
                 }
 
                 if ((mData == null) || (mData.Length != _ReqData))
@@ -970,6 +968,7 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA
                         throw new System.ApplicationException("VSA is not in running state");
                     }
                 }
+                mNumTempBufferAvail -= _ReqData;
 
                 for (int i = 0; i < _ReqData; ++i)
                 {
