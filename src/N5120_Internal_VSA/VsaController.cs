@@ -730,8 +730,7 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA
                         mDataAcquireActive = false; /* let the running loop end before it is joined */
                         this.mDataAcquireWorker.Join();
                         mDataAcquireActive = true;
-                        System.Threading.ThreadStart ts_1 = new System.Threading.ThreadStart(this.DataAcquireLoop);
-                        this.mDataAcquireWorker = new System.Threading.Thread(ts_1);
+                        this.mDataAcquireWorker = new System.Threading.Thread(new System.Threading.ThreadStart(this.DataAcquireLoop));
                         this.mDataAcquireWorker.Name = "N5120 Acquire";
                         this.mDataAcquireWorker.Start();
                         break;
