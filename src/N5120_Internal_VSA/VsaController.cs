@@ -661,7 +661,7 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA
         {
             get
             {
-                return (Double)(0x1000000);
+                return 0x1000000;
             }
         }
 
@@ -971,7 +971,7 @@ namespace Agilent.BasebandStudio.N5120.Internal.VSA
 
                 for (int i = 0; i < _ReqData; ++i)
                 {
-                    mData[i] = ((double)mtempBuffer[mTempIndx]) / (32767.0);
+                    mData[i] = mtempBuffer[mTempIndx] / 32767.0;
                     ++mTempIndx;
                 }
             }
